@@ -6,6 +6,7 @@ using Burst.Compiler.IL.Aot;
 using Burst.Backend;
 using Burst.Compiler.IL.Helpers;
 using Burst.Options;
+using Mono.Options;
 
 namespace Burst.Bcl
 {

@@ -6,6 +6,7 @@ using Burst.Backend;
 using Burst.Compiler.IL.Aot;
 using Burst.Compiler.IL.Helpers;
 using Burst.Options;
+using Mono.Options;
 
 namespace Burst.Bcl
 {
@@ -55,7 +56,7 @@ namespace Burst.Bcl
 
             try
             {
-                options.Configure(args);
+                optionSet.Parse(args);
                 // Auto is the default set above, so this check forces an explicit `--target`.
                 if (options.Target == TargetCpu.Auto)
                 {
