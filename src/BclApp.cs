@@ -891,7 +891,7 @@ namespace Burst.Bcl
                 resty = reifiedTy;
             }
 
-            // A pointer or by-ref on the input is reapplied on top of the rebuilt type.
+            // A pointer, by-ref or array on the input is reapplied on top of the rebuilt type.
             if (tyRef.IsPointer)
             {
                 resty = resty.MakePointerType();
@@ -899,6 +899,10 @@ namespace Burst.Bcl
             else if (tyRef.IsByReference)
             {
                 resty = resty.MakeByReferenceType();
+            }
+            else if (tyRef.IsArray)
+            {
+                resty = resty.MakeArrayType();
             }
 
             return resty;
