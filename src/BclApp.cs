@@ -355,7 +355,7 @@ namespace Burst.Bcl
                             break;
 
                         case "Options":
-                            localOptions.Configure((string[])prop.Argument.Value);
+                            localOptions.Configure(((CustomAttributeArgument[])prop.Argument.Value).Select(a => (string)a.Value).ToArray());
                             break;
                     }
                 }
