@@ -793,8 +793,8 @@ namespace Burst.Bcl
             {
                 var module = asm.MainModule;
                 
-                // The core runtime library module. Explicitly don't want to copy this.
-                if (module.Name != "CommonLanguageRuntimeLibrary" && !modules.Contains(module))
+                // The core runtime library module (named mscorlib.dll under Mono). Explicitly don't want to copy this.
+                if (module.Name != "CommonLanguageRuntimeLibrary" && asm.Name.Name != "mscorlib" && !modules.Contains(module))
                 {
                     module.Write(Path.Combine(Path.Combine(Environment.CurrentDirectory, Options.PatchedAssembliesOutputFolder), module.Name), module.HasSymbols ? writerParameters : new WriterParameters { WriteSymbols = false });
                 }
