@@ -13,8 +13,6 @@ namespace Fixtures
 
         public static unsafe void Copy(int* source, ref int destination, int[] values) => destination = *source + values[0];
 
-        private static int Hidden() => 0;
-
         public static class Nested
         {
             public static int Twice(int value) => value * 2;
