@@ -4,7 +4,6 @@ namespace Burst.Compiler.IL
 {
     public enum LogMessageType
     {
-        Warning,
         Error,
     }
 

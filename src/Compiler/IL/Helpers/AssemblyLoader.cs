@@ -35,7 +35,6 @@ namespace Burst.Compiler.IL.Helpers
             }
 
             _assemblies[assembly.Name.Name] = assembly;
-            RegisterAssembly(assembly);
             return assembly;
         }
 
