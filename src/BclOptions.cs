@@ -137,9 +137,8 @@ namespace Burst.Bcl
                 {
                     debugWriter.WriteLine($"--assembly={assembly}");
                 }
-            }
-            else
-            {
+
+                // The groups live on the top-level instance; a group's own Groups is always empty.
                 foreach (var bclOptions in Groups)
                 {
                     bclOptions.DumpTo(debugWriter);
