@@ -843,15 +843,13 @@ namespace Burst.Bcl
 
             MethodDefinition resolvedMethDef = methodRef.Resolve();
 
-            // retTy holds the resolved declaring type and declTy the resolved return type. They
-            // are passed in the constructor's (name, returnType, declaringType) order.
-            TypeReference retTy = methodRef.DeclaringType;
-            retTy = FullyResolve(retTy, genCtx);
+            TypeReference declaringType = methodRef.DeclaringType;
+            declaringType = FullyResolve(declaringType, genCtx);
 
             // The return type comes from the open definition and is closed through the declaring
             // type's generic context. Parameters come from the reference.
-            var declTy = FullyResolve(resolvedMethDef.ReturnType, genCtx);
-            var methRef = new MethodReference(resolvedMethDef.Name, declTy, retTy);
+            var returnType = FullyResolve(resolvedMethDef.ReturnType, genCtx);
+            var methRef = new MethodReference(resolvedMethDef.Name, returnType, declaringType);
 
             foreach (var param in methodRef.Parameters)
             {
