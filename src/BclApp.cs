@@ -407,7 +407,7 @@ namespace Burst.Bcl
             _loadedAssemblies.AddRange(assemblies.Values);
 
             // then inspect all members of all referenced assemblies
-            var visitedModule = new HashSet<string>();
+            var expandedTypes = new HashSet<string>();
             var visitedTypes = new HashSet<string>();
             foreach (var asm in _loadedAssemblies)
             {
@@ -432,7 +432,7 @@ namespace Burst.Bcl
                         // Types are deduplicated by full name across every module and assembly. A
                         // name seen once is never expanded again, even if it comes from a second
                         // assembly.
-                        if (visitedModule.Add(typeRef.FullName))
+                        if (expandedTypes.Add(typeRef.FullName))
                         {
                             var typeDef = typeRef.Resolve();
                             if (typeRef is GenericInstanceType genericTypeInst)
