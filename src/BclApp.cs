@@ -222,8 +222,7 @@ namespace Burst.Bcl
         /// </summary>
         private static IEnumerable<TargetCpu> GetTargetCpus(BclOptions options)
         {
-            var platform = options.Platform;
-            switch (platform)
+            switch (options.Platform)
             {
                 case TargetPlatform.Windows:
                 case TargetPlatform.macOS:
@@ -636,9 +635,7 @@ namespace Burst.Bcl
                                 // the job struct type that was passed in as the generic argument to fetch the producer.
                                 // we found the Execute method by resolving and walking the methods, but use the instantiated
                                 // type we constructed to fetch the producer (for generics).
-                                var jobRef = typeDef;
-
-                                var burstAttr = jobRef.CustomAttributes.FirstOrDefault(a => a.AttributeType.FullName == "Unity.Burst.BurstCompileAttribute");
+                                var burstAttr = typeDef.CustomAttributes.FirstOrDefault(a => a.AttributeType.FullName == "Unity.Burst.BurstCompileAttribute");
                                 // A job struct without BurstCompile on the struct itself is
                                 // skipped for this interface. The continue moves on to the
                                 // struct's next interface.
@@ -690,7 +687,7 @@ namespace Burst.Bcl
                         //"generic instantiation: A generic type instantiated with specific type arguments."
                         if (genEntry.IsGenericInstance && !genEntry.ContainsGenericParameter)
                         {
-                            types.Add((TypeReference) entry);
+                            types.Add(genEntry);
                         }
                     }
                     else if (entry == null)
@@ -843,8 +840,7 @@ namespace Burst.Bcl
 
             MethodDefinition resolvedMethDef = methodRef.Resolve();
 
-            TypeReference declaringType = methodRef.DeclaringType;
-            declaringType = FullyResolve(declaringType, genCtx);
+            var declaringType = FullyResolve(methodRef.DeclaringType, genCtx);
 
             // The return type comes from the open definition and is closed through the declaring
             // type's generic context. Parameters come from the reference.
