@@ -675,10 +675,10 @@ namespace Burst.Bcl
                 // This enumerates all loaded tokens in a module
                 for (int i = 1; i < (1 << 24); ++i)
                 {
-                    // Builds a metadata token from the TypeSpec table id (0x1B) in the top byte
-                    // and the row index in the low 24 bits. For example, i = 3 gives 0x1B000003.
+                    // Builds a metadata token from the TypeSpec table id in the top byte and the
+                    // row index in the low 24 bits. For example, i = 3 gives 0x1B000003.
                     // Rows start at 1 because row 0 is not a valid row.
-                    var entry = module.LookupToken((0x1b << 24) | (i));
+                    var entry = module.LookupToken(new MetadataToken(TokenType.TypeSpec, i));
                     if (entry is GenericInstanceType genEntry)
                     {
                         // generic types can both be definitions where we are resolving generics on the 
