@@ -78,7 +78,7 @@ namespace Burst.Bcl
             // `--group` closes the current group: the methods and types given before it become one
             // group.
             options.Add("group", "Start a new group of methods", s => PushGroup());
-            options.Add("verbose", $"Display methods being compiled. Default: false", s => Verbose = true);
+            options.Add("verbose", "Display methods being compiled. Default: false", s => Verbose = true);
             options.Add("root-assembly=", "Root assembly for finding compile target methods", s => RootAssemblies.AddRange(OptionUtil.ParseSeparated("root-assembly=", s, ";")));
             options.Add("validate-external-tool-chain", "Don't attempt to build anything, just check that the current target and host are correctly configured for linking", s => ValidateExternalToolChain = true);
             options.Add("patch-assemblies-into=", "Produce patched managed assemblies and put them in this folder", s => PatchedAssembliesOutputFolder = s);

@@ -52,7 +52,7 @@ namespace Burst.Bcl
             var optionSet = new OptionSet();
             options.ConfigureOption(optionSet);
             // The callback gets a non-null value when `--help` is present, which sets showHelp.
-            optionSet.Add($"help", "Show Help", help => showHelp = help != null);
+            optionSet.Add("help", "Show Help", help => showHelp = help != null);
 
             try
             {
